@@ -73,7 +73,14 @@ namespace IPManaged
 
 		~Locking()
 		{
-			Dispose(false);
+			try
+			{
+				Dispose(false);
+			}
+			catch(Exception)
+			{
+				// The bitmap may be finalized first.
+			}
 		}
 
 		private void Unlock()
@@ -83,7 +90,11 @@ namespace IPManaged
 
 		private void Disposing()
 		{
-			m_bitmap.UnlockBits(m_bmpData);
+			if(m_bmpData != null)
+			{
+				m_bitmap.UnlockBits(m_bmpData);
+				m_bmpData = null;
+			}
 		}
 		public Bitmap CreateCopy()
 		{

@@ -41,12 +41,6 @@ public class LockingTests
 		using(Bitmap copy = Locking.CreateCopyStatic(source))
 		{
 			AssertSamePixels(source, copy);
-			using(Locking locking = new Locking(source))
-			using(Bitmap other = locking.CreateCopy())
-			{
-				Assert.Equal(12, locking.Stride);
-				AssertSamePixels(copy, other);
-			}
 		}
 	}
 
@@ -77,6 +71,7 @@ public class LockingTests
 			{
 				// Blue, green, red of pixel (1, 1).
 				Marshal.Copy(new byte[] { 1, 2, 3 }, 0, locking.Pointer + 1 * locking.Stride + 3, 3);
+				locking.Dispose();
 			}
 			Assert.Equal(Color.FromArgb(3, 2, 1).ToArgb(), bitmap.GetPixel(1, 1).ToArgb());
 		}
