@@ -37,7 +37,7 @@ namespace IPManaged
 				hWorker.Free();
 			}
 		}
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+		protected virtual void Dispose(bool t)
 		{
 			if(t)
 			{
@@ -153,7 +153,7 @@ namespace IPManaged
 				return src_locking.CreateCopy();						
 			}
 		}		
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+		protected virtual void Dispose(bool t)
 		{
 			if(t)
 			{
@@ -188,7 +188,7 @@ namespace IPManaged
 		{
 		}
 
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+		protected virtual void Dispose(bool t)
 		{
 		}
 		public void Dispose()
