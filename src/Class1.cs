@@ -37,9 +37,9 @@ namespace IPManaged
 				hWorker.Free();
 			}
 		}
-		protected virtual void Dispose(bool t)
+		protected virtual void Dispose(bool disposing)
 		{
-			if(t)
+			if(disposing)
 			{
 				Disposing();
 			}
@@ -153,9 +153,9 @@ namespace IPManaged
 				return src_locking.CreateCopy();						
 			}
 		}		
-		protected virtual void Dispose(bool t)
+		protected virtual void Dispose(bool disposing)
 		{
-			if(t)
+			if(disposing)
 			{
 				Disposing();
 			}
@@ -188,7 +188,7 @@ namespace IPManaged
 		{
 		}
 
-		protected virtual void Dispose(bool t)
+		protected virtual void Dispose(bool disposing)
 		{
 		}
 		public void Dispose()
